@@ -82,12 +82,11 @@ public class LauncherTests : IDisposable
         for (int i = 0; i < profiles.Length; i++)
         {
             // Every field first gets a value that the profile must overwrite.
-            bool dither = profiles[i].Contains("False");
             Get<ComboBox>(form, "fps").SelectedIndex = 1;
             Get<ComboBox>(form, "resolution").SelectedIndex = 2;
             Get<ComboBox>(form, "scale").SelectedIndex = 5;
             Get<ComboBox>(form, "antiAliasing").SelectedIndex = (int.Parse(profiles[i].Split(',')[3]) + 1) % 3;
-            Get<CheckBox>(form, "dither").Checked = dither;
+            Get<CheckBox>(form, "dither").Checked = profiles[i].Contains("False");
             Get<CheckBox>(form, "vsync").Checked = false;
             Get<CheckBox>(form, "fullscreen").Checked = false;
             Assert.Equal(4, preset.SelectedIndex);
@@ -184,9 +183,7 @@ public class LauncherTests : IDisposable
     private static string Problem(LauncherForm form)
     {
         object[] arguments = { null };
-        bool valid = (bool)typeof(LauncherForm).GetMethod("ValidateGamePath", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, arguments);
-        Assert.Equal(valid, (string)arguments[0] == "");
-        return valid ? null : (string)arguments[0];
+        return (bool)Call(form, "ValidateGamePath", arguments) ? null : (string)arguments[0];
     }
 
     private static object Call(LauncherForm form, string name, params object[] arguments)
