@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -405,8 +406,9 @@ namespace BurstLimitLauncher
             // The order must match the antiAliasing items: Desligado, FXAA, FXAA extremo.
             string[] aa = { "none", "fxaa", "fxaa_extreme" };
             // Resolution is passed as its label, for example "1920x1080". Booleans are lowercased,
-            // so True becomes "true".
-            string arguments = "--game_data_root=\"" + gamePath.Text.Trim() + "\"" +
+            // so True becomes "true". Trailing backslashes of the game folder are doubled so that
+            // they don't escape its closing quote.
+            string arguments = "--game_data_root=\"" + Regex.Replace(gamePath.Text.Trim(), @"\\+$", "$0$0") + "\"" +
                                " --gpu_plugin=xenos" +
                                " --gpu_allow_invalid_fetch_constants=true" +
                                " --resolution=" + resolution.SelectedItem.ToString() +

@@ -52,13 +52,15 @@ public class LauncherTests : IDisposable
     [Fact]
     public void PlayStartsTheRuntimeOfTheChosenModeSavesAndCloses()
     {
+        // A folder path that ends with a backslash, as a drive root does.
+        string game = MakeGame(Path.Combine(temp, "game\\"));
         LauncherForm form = new LauncherForm(false);
-        Get<TextBox>(form, "gamePath").Text = MakeGame(temp);
+        Get<TextBox>(form, "gamePath").Text = game;
         Get<ComboBox>(form, "preset").SelectedIndex = 3;
         Get<ComboBox>(form, "fps").SelectedIndex = 1;
         form.Show();
         Call(form, "LaunchGame");
-        Assert.Equal(ArgumentLine(temp, "3840x2160", 2, "fxaa_extreme", "true"), WaitForLaunch(form, "burstlimit-30fps"));
+        Assert.Equal(ArgumentLine(game, "3840x2160", 2, "fxaa_extreme", "true"), WaitForLaunch(form, "burstlimit-30fps"));
         Assert.Contains("fps=1", File.ReadAllLines(settings));
     }
 
